@@ -1,0 +1,9 @@
+namespace OCSPResponseViewer.Formatter
+{
+    class RequestFormatter
+    {
+        public RequestFormatter()
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+namespace CMSViewer.Types
+{
+	public class DataTypes
+	{
+		/// <summary>
+		/// Plain int codes, so values outside 1 to 5 compile.
+		/// </summary>
+		public const int B64_DATA = 1;
+		public const int HEX_DATA = 2;
+		public const int UTF8_DATA = 3;
+		public const int BIN_DATA = 4;
+		public const int ASN1_DATA = 5;
+
+		public DataTypes()
+		{
+		}
+	}
+}
