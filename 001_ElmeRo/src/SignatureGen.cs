@@ -12,6 +12,7 @@ using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
 using Org.BouncyCastle.Crypto;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace ElmeRo
 {
@@ -171,15 +172,14 @@ namespace ElmeRo
         }
 
         /// <summary>
-        /// Verifies a PKCS#7 signature--not implmented yet.
+        /// Verifies a PKCS#7 signature through SignatureVerifier.
         /// </summary>
         /// <param name="data"></param>
         /// <param name="pkcs7Signature"></param>
         /// <returns></returns>
         public bool verifyPKCS7Signature(byte[] data, byte[] pkcs7Signature)
         {
-            // Always reports invalid.
-            return false;
+            return new SignatureVerifier().verifySignature(pkcs7Signature, data, false).SignatureValid;
         }
 
         /// <summary>

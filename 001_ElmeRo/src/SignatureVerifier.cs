@@ -538,6 +538,8 @@ namespace ElmeRo
 				writeLog("<b>Validating against signed attributes...</b>");
 				if (!validateAgainstProvidedContent(signer, verifier, signedAttibsBytes, false))
 					sigOK = false;
+				if (!checkSignatureTime(m_signerCert, signer))
+					sigOK = false;
 
 				if (includedContent != null)
 				{

@@ -6,6 +6,7 @@ using Org.BouncyCastle.Crypto;
 using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using VisualPathBuilderLib.Results;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace VisualPathBuilderLib
 {
@@ -126,9 +127,7 @@ namespace VisualPathBuilderLib
 				{
 					//Now, lets check if it's been revoked (optional)
 					vc.IsRevoked = Utils.CertUtils.IsRevoked(vc.BCCertificate);
-					// Since IsRevoked never returns OK, turning on the revocation check adds a
-					// revoked error for every certificate.
-					if (vc.IsRevoked != Utils.CertUtils.REVOCATION_STATUS_OK)
+					if (vc.IsRevoked == Utils.CertUtils.REVOCATION_STATUS_REVOKED)
 					{
 						ret = false;
 						m_result.Result = 0;

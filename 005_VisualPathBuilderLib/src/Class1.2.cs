@@ -339,13 +339,72 @@ namespace VisualPathBuilderLib
             return path;
         }
 
+        /// <summary>
+        /// Writes the trusted-root and CA certificates to the file, one a line, marked ROOT or CA,
+        /// as base64 DER; with includeMSCerts also those of the local machine's Root and CA
+        /// stores. Returns null on success, otherwise the error.
+        /// </summary>
         public String SaveCertificateStore(String filename, bool includeMSCerts)
         {
+            try
+            {
+                StreamWriter writer = new StreamWriter(filename);
+                writeCertificates(writer, STORE_ROOT, m_store.TrustedRootCerts.Values);
+                writeCertificates(writer, STORE_CA, m_store.CaCerts.Values);
+                if (includeMSCerts)
+                {
+                    RegistryUtils registry = new RegistryUtils();
+                    writeCertificates(writer, STORE_ROOT, registry.getCertificatesFromStore("Root", RegistryUtils.LOCAL_MACHINE));
+                    writeCertificates(writer, STORE_CA, registry.getCertificatesFromStore("CA", RegistryUtils.LOCAL_MACHINE));
+                }
+                writer.Close();
+            }
+            catch (Exception e)
+            {
+                return "There was an error saving the certificate store: " + e.Message;
+            }
             return null;
         }
 
+        private const String STORE_ROOT = "ROOT";
+        private const String STORE_CA = "CA";
+
+        private void writeCertificates(StreamWriter writer, String mark, ICollection certs)
+        {
+            if (certs == null)
+                return;
+            foreach (Object c in certs)
+            {
+                X509Certificate cert = (c is VPCertificate) ? ((VPCertificate)c).BCCertificate : (X509Certificate)c;
+                writer.WriteLine(mark + " " + Convert.ToBase64String(cert.GetEncoded()));
+            }
+        }
+
+        /// <summary>
+        /// Adds the certificates of a file written by SaveCertificateStore back as trusted roots
+        /// and CA certificates. Returns null on success, otherwise the error.
+        /// </summary>
         public String LoadCertificateStore(String filename)
         {
+            try
+            {
+                X509CertificateParser parser = new X509CertificateParser();
+                foreach (String line in File.ReadAllLines(filename))
+                {
+                    String[] parts = line.Split(' ');
+                    if (parts.Length != 2)
+                        continue;
+                    X509Certificate cert = parser.ReadCertificate(Convert.FromBase64String(parts[1]));
+                    if (parts[0] == STORE_ROOT)
+                        AddTrustedRootCertificate(cert);
+                    else
+                        AddCACertificate(cert);
+                }
+            }
+            catch (Exception e)
+            {
+                return "There was an error loading the certificate store: " + e.Message;
+            }
             return null;
         }
     }

@@ -5,6 +5,9 @@ using System.Collections;
 using Org.BouncyCastle.Asn1.X509;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Asn1;
+using System.Net;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace VisualPathBuilderLib.Utils
 {
@@ -59,12 +62,41 @@ namespace VisualPathBuilderLib.Utils
 		}
 
 		/// <summary>
-		/// Always reports "Not Checked", so any caller that requires the OK status will treat every
-		/// certificate as failing.
+		/// Fetches the http CRLs of the certificate's distribution points: Revoked when one lists
+		/// it, OK when one fetched does not, Unknown when there is no distribution point or none
+		/// could be fetched.
 		/// </summary>
 		public static string IsRevoked(X509Certificate c)
 		{
-			return CertUtils.REVOCATION_NOT_CHECKED;
+			string status = REVOCATION_STATUS_UNKNOWN;
+			Asn1OctetString ext = c.GetExtensionValue(X509Extensions.CrlDistributionPoints);
+			if (ext == null)
+				return status;
+
+			CrlDistPoint crlDistPoint = CrlDistPoint.GetInstance(Asn1Object.FromByteArray(ext.GetOctets()));
+			foreach (DistributionPoint dp in crlDistPoint.GetDistributionPoints())
+			{
+				DistributionPointName dpName = dp.DistributionPointName;
+				if (dpName == null || dpName.PointType != DistributionPointName.FullName)
+					continue;
+				foreach (GeneralName name in GeneralNames.GetInstance(dpName.Name).GetNames())
+				{
+					string location = name.Name.ToString();
+					if (name.TagNo != GeneralName.UniformResourceIdentifier || !location.StartsWith("http"))
+						continue;
+					try
+					{
+						X509Crl crl = new X509CrlParser().ReadCrl(new WebClient().DownloadData(location));
+						if (crl.IsRevoked(c))
+							return REVOCATION_STATUS_REVOKED;
+						status = REVOCATION_STATUS_OK;
+					}
+					catch (Exception)
+					{
+					}
+				}
+			}
+			return status;
 		}
 
 		public static bool IsRootCert(X509Certificate c)
@@ -99,7 +131,7 @@ namespace VisualPathBuilderLib.Utils
 			if (c == null)
 				return "";
 
-			ArrayList arr = c.SubjectDN.GetValues(X509ObjectIdentifiers.CommonName);
+			IList arr = c.SubjectDN.GetValueList(X509ObjectIdentifiers.CommonName);
 			if (arr.Count <= 0)
 				return null;
 

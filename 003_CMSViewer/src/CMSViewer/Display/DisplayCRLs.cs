@@ -249,7 +249,7 @@ namespace CMSViewer.Display
 				ds[2] = new DataItem (dataType, "This Update", ccTime, 3);
 
 				string nextTime = "";
-				if (crl.NextUpdate.HasValue)
+				if (crl.NextUpdate != null)
 					nextTime = crl.NextUpdate.Value.ToLongDateString () + " " + crl.NextUpdate.Value.ToLongTimeString ();
 				ds[3] = new DataItem (dataType, "Next Update", nextTime, 3);
 
