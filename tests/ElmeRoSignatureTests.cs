@@ -108,6 +108,7 @@ namespace Tests
             AsymmetricCipherKeyPair key = TestCerts.NewKey();
             Org.BouncyCastle.X509.X509Certificate cert = TestCerts.Cert("Time Signer", key);
             Asn1EncodableVector attrs = new Asn1EncodableVector(
+                new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.ContentType, new DerSet(CmsObjectIdentifiers.Data)),
                 new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.MessageDigest, new DerSet(new DerOctetString(SHA1.Create().ComputeHash(DATA)))),
                 new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.SigningTime, new DerSet(new DerUtcTime(new DateTime(2001, 1, 1)))));
             KCmsSignedDataGenerator gen = new KCmsSignedDataGenerator();
