@@ -186,7 +186,8 @@ namespace CMSViewer.Display
 			// Revoked certificates.
 			ICollection revCerts = crl.GetRevokedCertificates();
 			// No "Revoked Certificates" node is added when the CRL has no entries.
-			if (revCerts.Count > 0)
+			// BouncyCastle answers null rather than an empty collection when there are none.
+			if (revCerts != null && revCerts.Count > 0)
 			{
 				TreeNode certNode = CMSTree.AddNode("Revoked Certificates", "RevokedCerts" + getCrlId (crl), parent, ActionID.NO_ACTION, m_actionMap);
 				foreach (X509CrlEntry entry in revCerts)
