@@ -25,8 +25,8 @@ namespace VisualPathBuilderLib.Utils
 		{
 			byte[] bytes = c.GetEncoded();
 
-			X509Certificate2 c2 = new X509Certificate2();
-			c2.Import(bytes);
+			// Mono's X509Certificate2 is immutable: Import throws, so the bytes go to the constructor.
+			X509Certificate2 c2 = new X509Certificate2(bytes);
 			return c2;
 		}
 
