@@ -182,6 +182,7 @@ namespace Tests
             Assert.Equal("Undiscovered", form.m_list.Items[0].Text);
             Assert.Equal("Test End", form.m_list.Items[1].Text);
             Assert.Equal(CertUtils.SIGNATURE_UNABLE_TO_VERIFY, form.m_list.Items[1].SubItems[3].Text);
+            DisplayCert.ShowCert(s_end);
         }
 
         [Fact]

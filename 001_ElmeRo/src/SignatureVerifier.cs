@@ -431,7 +431,7 @@ namespace ElmeRo
 			writeLog("Hash of provided content: " + providedHex);
 
 			includedHex = m_utils.byteArrayToASCIIString(includedContentDigest);
-			writeLog("Hash of included content: " + includedHex.Substring(4));
+			writeLog("Hash of included content: " + includedHex);
 
 			if (providedContentDigest.Length != includedContentDigest.Length)
 			{
