@@ -113,10 +113,12 @@ namespace Tests
         }
 
         [Fact]
-        public void MalformedNamesAreRefused()
+        public void MalformedNamesAndUnknownAlgorithmsOrProvidersAreRefused()
         {
             Assert.ThrowsAny<Exception>(() => request("not a name", "SHA256"));
             Assert.ThrowsAny<Exception>(() => request("CN=Bob", "SHA999"));
+            Assert.ThrowsAny<Exception>(() => m_csr.generateCSR("CN=Bob", 1024, "No Such Provider", CSRGenerator.PK_SPEC_SIGNATURE,
+                CSRGenerator.CONTEXT_USER, true, CSRGenerator.KU_DIGITAL_SIGNATURE, null, null, "RSA", "SHA256"));
         }
 
         [Fact]
