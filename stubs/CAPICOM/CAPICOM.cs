@@ -8,8 +8,7 @@ namespace CAPICOM
 {
     public enum CAPICOM_ENCODING_TYPE
     {
-        CAPICOM_ENCODE_BASE64 = 0,
-        CAPICOM_ENCODE_BINARY = 1
+        CAPICOM_ENCODE_BASE64 = 0
     }
 
     public interface ICertificate2

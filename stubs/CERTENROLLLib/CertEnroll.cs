@@ -54,7 +54,7 @@ namespace CERTENROLLLib
     public interface CCspInformations { int Count { get; } CCspInformation get_ItemByIndex(int Index); void Add(CCspInformation pVal); void AddAvailableCsps(); }
     public interface CObjectId { string Name { get; } string Value { get; } void InitializeFromValue(string strValue); void InitializeFromAlgorithmName(ObjectIdGroupId GroupId, ObjectIdPublicKeyFlags KeyFlags, AlgorithmFlags AlgFlags, string strAlgorithmName); }
     public interface CObjectIds : IEnumerable { int Count { get; } void Add(CObjectId pVal); }
-    public interface CX500DistinguishedName { string Name { get; } void Encode(string strName, X500NameFlags NameFlags); }
+    public interface CX500DistinguishedName { void Encode(string strName, X500NameFlags NameFlags); }
     public interface CX509Extension { }
     public interface CX509Extensions { void Add(CX509Extension pVal); }
     public interface CX509ExtensionKeyUsage : CX509Extension { void InitializeEncode(X509KeyUsageFlags UsageFlags); }
@@ -187,7 +187,6 @@ namespace CERTENROLLLib
     public class CX500DistinguishedNameClass : CX500DistinguishedName
     {
         internal X509Name m_name;
-        public string Name { get { return m_name.ToString(); } }
 
         public void Encode(string strName, X500NameFlags NameFlags)
         {
