@@ -218,7 +218,7 @@ namespace CERTENROLLLib
             foreach (CObjectId oid in pValue)
                 purposes.Add(new DerObjectIdentifier(oid.Value));
             m_oid = X509Extensions.ExtendedKeyUsage;
-            m_ext = new X509Extension(false, new DerOctetString(new ExtendedKeyUsage(purposes)));
+            m_ext = new X509Extension(false, new DerOctetString(new ExtendedKeyUsage((IEnumerable)purposes)));
         }
     }
 
@@ -308,7 +308,7 @@ namespace CERTENROLLLib
                 values.Add(ext.m_ext);
             }
             AttributePkcs extRequest = new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest,
-                new DerSet(new X509Extensions(oids, values)));
+                new DerSet(new X509Extensions((IList)oids, (IList)values)));
             AsymmetricCipherKeyPair pair = DotNetUtilities.GetRsaKeyPair(m_key.m_rsa.ExportParameters(true));
             string hash = HashAlgorithm == null ? "SHA256" : HashAlgorithm.Name;
             return new Pkcs10CertificationRequest(hash + "WITHRSA", ((CX500DistinguishedNameClass)Subject).m_name,
