@@ -117,7 +117,8 @@ namespace CERTCLILib
         public int GetRequestId() { return m_requestId; }
         public int GetLastStatus() { return m_status; }
 
-        private static string stripPem(string text)
+        /// <summary>The base64 of a text with or without PEM lines.</summary>
+        internal static string stripPem(string text)
         {
             string b64 = "";
             foreach (string line in text.Split('\n'))

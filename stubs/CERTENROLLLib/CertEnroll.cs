@@ -7,7 +7,6 @@ using System.Collections;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
-using System.Text;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
@@ -375,10 +374,8 @@ namespace CERTENROLLLib
         /// </summary>
         public void InstallResponse(InstallResponseRestrictionFlags Restrictions, string strResponse, EncodingType Encoding, string strPassword)
         {
-            StringBuilder b64 = new StringBuilder();
-            foreach (string line in strResponse.Split('\n'))
-                if (!line.StartsWith("-----")) b64.Append(line.Trim());
-            ICollection certs = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificates(Convert.FromBase64String(b64.ToString()));
+            ICollection certs = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificates(
+                Convert.FromBase64String(CERTCLILib.CCertRequestClass.stripPem(strResponse)));
             foreach (BCX509Certificate c in certs)
             {
                 RsaKeyParameters pub = c.GetPublicKey() as RsaKeyParameters;
