@@ -21,10 +21,11 @@ class ElmeRoExample
         string request = csr.generateCSR(args[0], 2048, csp.Name, CSRGenerator.PK_SPEC_SIGNATURE,
             CSRGenerator.CONTEXT_USER, true, CSRGenerator.KU_DIGITAL_SIGNATURE | CSRGenerator.KU_NON_REPUDIATION,
             null, null, "RSA", "SHA256");
-        csr.acceptResponse(csr.submitToCA(request, ""), CSRGenerator.CONTEXT_USER);
+        string issued = csr.acceptResponse(csr.submitToCA(request, ""), CSRGenerator.CONTEXT_USER);
 
+        // The store's Subject may list the parts in another order than args[0]: look it up as issued.
         SignatureGen gen = new SignatureGen();
-        X509Certificate2 cert = gen.getSigningCert(args[0], false);
+        X509Certificate2 cert = gen.getSigningCert(new X509Certificate2(Convert.FromBase64String(issued)).Subject, false);
         Console.WriteLine("Signing with " + cert.Subject + " (" + cert.Thumbprint + ")");
         byte[] data = File.ReadAllBytes(args[1]);
         string signature = gen.generatePKCS7Signature(data, false, false, true, cert, null, SignatureGen.SIG_ALG_RSA_SHA256);
