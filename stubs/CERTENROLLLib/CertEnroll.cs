@@ -398,11 +398,7 @@ namespace CERTENROLLLib
             // Mono links a stored certificate to the container named by the hash of its
             // TBSCertificate, taken with the hash of its signature algorithm.
             string sigAlg = m_cert.SigAlgName.ToUpperInvariant();
-            IDigest digest = DigestUtilities.GetDigest(sigAlg.Substring(0, sigAlg.IndexOf("WITH")));
-            byte[] tbs = m_cert.GetTbsCertificate();
-            byte[] hash = new byte[digest.GetDigestSize()];
-            digest.BlockUpdate(tbs, 0, tbs.Length);
-            digest.DoFinal(hash, 0);
+            byte[] hash = DigestUtilities.CalculateDigest(sigAlg.Substring(0, sigAlg.IndexOf("WITH")), m_cert.GetTbsCertificate());
             openContainer(BitConverter.ToString(hash).Replace("-", ""), m_machine, m_key);
 
             StoreLocation location = m_machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
