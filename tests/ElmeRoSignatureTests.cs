@@ -6,7 +6,10 @@ using ElmeRo;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.X509.Store;
 using Xunit;
 using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
@@ -38,8 +41,9 @@ namespace Tests
         [Fact]
         public void EncapsulatedSignatureWithSignedAttributesVerifiesAlone()
         {
-            byte[] signature = m_gen.getSigAsBinary(m_gen.generatePKCS7Signature("The quick brown fox", false, true, true, m_cert, null, SignatureGen.SIG_ALG_RSA_SHA512));
+            byte[] signature = m_gen.getSigAsBinary(m_gen.generatePKCS7Signature("The quick brown fox, naïve café", false, true, true, m_cert, null, SignatureGen.SIG_ALG_RSA_SHA512));
             CmsSignedData cms = new CmsSignedData(signature);
+            Assert.Equal(Encoding.UTF8.GetBytes("The quick brown fox, naïve café"), (byte[])cms.SignedContent.GetContent());
             SignerInformation signer = (SignerInformation)new System.Collections.ArrayList(cms.GetSignerInfos().GetSigners())[0];
             Assert.True(signer.Verify(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(m_cert)));
             Assert.NotNull(signer.SignedAttributes[CmsAttributes.SigningTime]);
@@ -124,6 +128,32 @@ namespace Tests
         }
 
         [Fact]
+        public void DigestEncodedWithoutNullParametersMustMatchToTheLastByte()
+        {
+            AsymmetricCipherKeyPair key = TestCerts.NewKey();
+            Org.BouncyCastle.X509.X509Certificate cert = TestCerts.Cert("No Null Signer", key);
+            KCmsSignedDataGenerator gen = new KCmsSignedDataGenerator();
+            gen.KAddSigner(key.Private, cert, null, KCmsSignedGenerator.DigestSha1, null, null);
+            gen.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { cert })));
+            SignedData sd = SignedData.GetInstance(gen.Generate(KCmsSignedGenerator.Data, new CmsProcessableByteArray(DATA), false).ContentInfo.Content);
+            SignerInfo si = SignerInfo.GetInstance(sd.SignerInfos[0]);
+
+            // Sign the digest with a DigestInfo whose algorithm has no NULL parameters.
+            byte[] digest = SHA1.Create().ComputeHash(DATA);
+            byte[] block = new DigestInfo(new AlgorithmIdentifier(new DerObjectIdentifier(KCmsSignedGenerator.DigestSha1)), digest).GetDerEncoded();
+            Pkcs1Encoding rsa = new Pkcs1Encoding(new RsaEngine());
+            rsa.Init(true, key.Private);
+            si = new SignerInfo(si.SignerID, si.DigestAlgorithm, (Asn1Set)null, si.DigestEncryptionAlgorithm,
+                new DerOctetString(rsa.ProcessBlock(block, 0, block.Length)), (Asn1Set)null);
+            byte[] signature = new ContentInfo(CmsObjectIdentifiers.SignedData,
+                new SignedData(sd.DigestAlgorithms, sd.EncapContentInfo, sd.Certificates, sd.CRLs, new DerSet(si))).GetEncoded();
+
+            Assert.True(verify(signature, digest, true).SignatureValid);
+            digest[digest.Length - 1] ^= 1;
+            Assert.False(verify(signature, digest, true).SignatureValid);
+        }
+
+        [Fact]
         public void StoresFindTheSigningCertificateBySubject()
         {
             Assert.Equal(m_cert.Thumbprint, m_gen.getSigningCert(EnrolledSigner.SUBJECT, false).Thumbprint);
@@ -137,6 +167,7 @@ namespace Tests
         {
             byte[] signature = m_gen.generateRawSignature(DATA, m_cert, "SHA256");
             Assert.True(m_gen.verifyRawSignature(DATA, signature, m_cert));
+            Assert.True(m_gen.verifyRawSignature(DATA, signature, new X509Certificate2(m_cert.RawData)));
             signature[3] ^= 0x40;
             Assert.False(m_gen.verifyRawSignature(DATA, signature, m_cert));
         }

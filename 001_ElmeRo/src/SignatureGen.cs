@@ -35,7 +35,6 @@ namespace ElmeRo
             X509Store store = new X509Store(StoreName.My, localMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
 
-            // Stores are opened but never closed here.
             var enumerator = store.Certificates.GetEnumerator();
             while (enumerator.MoveNext())
             {
@@ -45,9 +44,11 @@ namespace ElmeRo
                 // that has a key. Returns null when nothing matches.
                 if (c.Subject.Contains(certSubject) && c.HasPrivateKey)
                 {
+                    store.Close();
                     return c;
                 }
             }
+            store.Close();
             return null;
         }
 
@@ -78,6 +79,7 @@ namespace ElmeRo
                 // Only certificates with a private key are kept, since only those can sign.
                 if (c.HasPrivateKey) certs.Add(c);
             }
+            store.Close();
             return certs;
         }
 
@@ -93,6 +95,7 @@ namespace ElmeRo
                 X509Certificate2 c = enumerator.Current;
                 certs.Add(c);
             }
+            store.Close();
 
             store = new X509Store(StoreName.AuthRoot, localMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
@@ -102,6 +105,7 @@ namespace ElmeRo
                 X509Certificate2 c = enumerator2.Current;
                 certs.Add(c);
             }
+            store.Close();
             return certs;
         }
 
@@ -116,6 +120,7 @@ namespace ElmeRo
                 X509Certificate2 c = enumerator.Current;
                 certs.Add(c);
             }
+            store.Close();
             return certs;
         }
 
@@ -141,10 +146,9 @@ namespace ElmeRo
         /// <returns></returns>
         public byte[] generateRawSignature(byte[] data, X509Certificate2 cert, String sigAlg)
         {
-            RSACryptoServiceProvider rsaCryptProv = new RSACryptoServiceProvider();
-            // Copying the key through XML needs an exportable private key. A key that cannot be
-            // exported throws here. sigAlg is ignored and SHA-256 is always used.
-            rsaCryptProv.FromXmlString(cert.PrivateKey.ToXmlString(true));
+            // The certificate's own key provider signs, so the key need not be exportable.
+            // sigAlg is ignored and SHA-256 is always used.
+            RSACryptoServiceProvider rsaCryptProv = (RSACryptoServiceProvider)cert.PrivateKey;
 
             SHA256Managed safleSHA256Provider = new SHA256Managed();
 
@@ -163,10 +167,8 @@ namespace ElmeRo
         public bool verifyRawSignature(byte[] data, byte[] signature, X509Certificate2 cert)
         {
             RSACryptoServiceProvider rsaCryptProv = new RSACryptoServiceProvider();
-            rsaCryptProv.FromXmlString(cert.PrivateKey.ToXmlString(true));
 
-            // This replaces the provider loaded from the private key, so verification uses only
-            // the public key. The earlier load still requires an exportable key.
+            // Verification uses only the public key, so no private key is needed.
             rsaCryptProv = (RSACryptoServiceProvider)cert.PublicKey.Key;
             return rsaCryptProv.VerifyData(data, CryptoConfig.MapNameToOID("SHA256"), signature);
         }
@@ -304,9 +306,8 @@ namespace ElmeRo
            bool includeSignedAttribs, X509Certificate2 signerCert, X509Certificate2[] otherCerts, int hashAlg)
        {
 
-           ASCIIEncoding encoding = new ASCIIEncoding();
-           // ASCII encoding turns every non-ASCII character into '?', so such text is signed in
-           // altered form.
+           UTF8Encoding encoding = new UTF8Encoding();
+           // The text is signed as UTF-8, so non-ASCII characters are kept.
            byte[] data = encoding.GetBytes(dataToSign);
            return generatePKCS7Signature(data, isDigest, includeContent, includeSignedAttribs, signerCert, otherCerts, hashAlg);
        }

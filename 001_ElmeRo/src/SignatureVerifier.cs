@@ -280,7 +280,7 @@ namespace ElmeRo
 					signedContent[1] -= 2;
 					signedContent[3] -= 2;
 
-					for (int i = 0; i < hashedContent.Length; ++i)
+					for (int i = 0; i < hashedContent.Length + 2; ++i)
 					{
 						if (decSignedContent[decStart + i] != signedContent[signedContentStart + i])
 						{
