@@ -23,13 +23,14 @@ namespace Tests
         private static X509Certificate s_issuer = TestCerts.Cert("CRL Issuer", s_key);
         private static X509Crl s_crl1 = TestCerts.Crl(s_issuer, s_key, DateTime.UtcNow.AddDays(-2).Date, BigInteger.ValueOf(4242));
         private static X509Crl s_crl2 = TestCerts.Crl(s_issuer, s_key, DateTime.UtcNow.AddDays(-1).Date);
+        private static X509Crl s_crl3 = TestCerts.Crl(s_issuer, s_key, DateTime.UtcNow.Date, BigInteger.ValueOf(4242));
 
-        /// <summary>Signed data holding both CRLs and their issuer's certificate.</summary>
+        /// <summary>Signed data holding the three CRLs and their issuer's certificate.</summary>
         private static CmsSignedData signedData()
         {
             CmsSignedDataGenerator gen = new CmsSignedDataGenerator();
             gen.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { s_issuer })));
-            gen.AddCrls(X509StoreFactory.Create("CRL/Collection", new X509CollectionStoreParameters(new[] { s_crl1, s_crl2 })));
+            gen.AddCrls(X509StoreFactory.Create("CRL/Collection", new X509CollectionStoreParameters(new[] { s_crl1, s_crl2, s_crl3 })));
             return gen.Generate(new CmsProcessableByteArray(new byte[] { 1 }), true);
         }
 
@@ -52,8 +53,8 @@ namespace Tests
 
             TreeNode crls = root.Nodes["CRLs"];
             Assert.Equal("Certificate Revocation Lists", crls.Text);
-            Assert.Equal(2, crls.Nodes.Count);
-            Assert.Equal("2", item(map, "CRLs", "Count"));
+            Assert.Equal(3, crls.Nodes.Count);
+            Assert.Equal("3", item(map, "CRLs", "Count"));
             string crlId = crls.Nodes[0].Name;
             Assert.Equal(ActionID.CRL_ACTION, actions[crlId]);
             Assert.Equal("CN=CRL Issuer", item(map, crlId, "Issuer"));
@@ -63,7 +64,8 @@ namespace Tests
             TreeNode signature = crls.Nodes[0].Nodes["crlsignature#1"];
             Assert.Equal(ActionID.VERIFY_CRL_SIGNATURE, actions[signature.Name]);
             Assert.Equal("SerialNumber=4242", crls.Nodes[0].Nodes[1].Nodes[0].Text);
-            Assert.Equal("4242", item(map, "crlCertificate4242", "Serial Number"));
+            Assert.Equal("4242", item(map, "crlCertificate1#4242", "Serial Number"));
+            Assert.Equal(s_crl3.ThisUpdate.ToLongDateString() + " " + s_crl3.ThisUpdate.ToLongTimeString(), item(map, "crlCertificate3#4242", "Revocation Date"));
             Assert.Equal("No data available", map.getItems("unknown")[0].Title);
 
             Assert.Equal(s_crl2, display.getCrlFromId("crlsignature#2"));
@@ -80,7 +82,7 @@ namespace Tests
             MainForm form = new MainForm();
             Assert.Null(form.OpenFile(file));
             TreeNode crls = form.m_tree.Nodes[0].Nodes["CRLs"];
-            Assert.Equal(2, crls.Nodes.Count);
+            Assert.Equal(3, crls.Nodes.Count);
             form.m_tree.SelectedNode = crls;
             Assert.Equal("Count", form.m_items.Items[0].SubItems[1].Text);
 
@@ -112,6 +114,7 @@ namespace Tests
             Assert.False(FileUtils.DataIsText(data));
             Assert.Equal(data, FileUtils.CleanData(base64));
             Assert.Equal(data, FileUtils.CleanData(data));
+            Assert.Equal(data, FileUtils.CleanData(Encoding.ASCII.GetBytes("-----BEGIN CERTIFICATE REQUEST-----\r\n" + Convert.ToBase64String(data) + "\r\n-----END CERTIFICATE REQUEST-----\r\n")));
             Assert.Equal(new byte[] { 0x0a, 0xff }, FileUtils.ConvertHexStringToByteArray("0aFF"));
         }
     }

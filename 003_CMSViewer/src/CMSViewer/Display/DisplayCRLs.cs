@@ -203,10 +203,10 @@ namespace CMSViewer.Display
 					if (serialNumber != null)
 						serialStr = entry.SerialNumber.ToString();
 	
-					// Revoked entries from different CRLs that share a serial number get the same
-					// node id, and NTDVMap.addMapping throws on the duplicate key.
-					string certId = "crlCertificate" + serialStr;
-					TreeNode nd = CMSTree.AddNode("SerialNumber=" + serialStr, "crlCertificate" + serialStr, certNode, ActionID.NO_ACTION, m_actionMap);
+					// The id holds the CRL's number, so CRLs that revoke the same serial number
+					// keep apart.
+					string certId = "crlCertificate" + numCrl + "#" + serialStr;
+					TreeNode nd = CMSTree.AddNode("SerialNumber=" + serialStr, certId, certNode, ActionID.NO_ACTION, m_actionMap);
 					nd.ImageIndex = 0;
 					
 					DataItem[] ds = new DataItem[3];

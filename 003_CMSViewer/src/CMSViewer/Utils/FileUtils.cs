@@ -258,11 +258,12 @@ namespace CMSViewer.Utils
         }
 
         /// <summary>
-        /// Base64 input is decoded to binary. Any other input is returned as the same array.
+        /// Base64 input, with or without request marker lines, is decoded to binary. Any other
+        /// input is returned as the same array.
         /// </summary>
         public static byte[] CleanData(byte[] fileData)
         {
-            if (FileUtils.DataIsBase64(fileData))
+            if (FileUtils.DataIsBase64(StripOffRequestHeadersAndFooters(fileData)))
             {
                 string str = StripOffRequestHeadersAndFooters(Encoding.ASCII.GetString(fileData));
                 char[] chs = str.ToCharArray();
