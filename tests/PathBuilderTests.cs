@@ -186,6 +186,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FileUtilsReplaceALongerFileAndKeepPlainText()
+        {
+            FileUtils utils = new FileUtils();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, new string('x', 100));
+            Assert.True(utils.saveDataAsBinary(new byte[] { 1, 2 }, file));
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(file));
+            File.WriteAllText(file, new string('x', 100));
+            Assert.True(utils.saveDataAsBase64(new byte[] { 1, 2 }, file));
+            Assert.Equal("AQI=", File.ReadAllText(file));
+
+            byte[] text = System.Text.Encoding.ASCII.GetBytes("Hello world");
+            Assert.Equal(text, utils.cleanData(text));
+        }
+
+        [Fact]
         public void CertUtilsTellRootsAndCAs()
         {
             Assert.True(CertUtils.IsRootCert(s_root));

@@ -29,7 +29,8 @@ namespace Tests
             return kpg.GenerateKeyPair();
         }
 
-        /// <summary>A certificate for CN=cn, self-signed when issuer is null, valid for days from now (expired when negative).</summary>
+        /// <summary>A certificate for CN=cn, self-signed when issuer is null, valid for days from now (expired when negative).
+        /// Its AIA lists an OCSP address before the CA Issuers address aia, the usual order.</summary>
         public static X509Certificate Cert(string cn, AsymmetricCipherKeyPair key, X509Certificate issuer = null,
             AsymmetricCipherKeyPair issuerKey = null, int days = 30, string aia = null, string crl = null)
         {
@@ -43,8 +44,9 @@ namespace Tests
             gen.SetPublicKey(key.Public);
             gen.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
             if (aia != null)
-                gen.AddExtension(X509Extensions.AuthorityInfoAccess, false, new AuthorityInformationAccess(
-                    X509ObjectIdentifiers.IdADCAIssuers, new GeneralName(GeneralName.UniformResourceIdentifier, aia)));
+                gen.AddExtension(X509Extensions.AuthorityInfoAccess, false, new AuthorityInformationAccess(new AccessDescription[] {
+                    new AccessDescription(AccessDescription.IdADOcsp, new GeneralName(GeneralName.UniformResourceIdentifier, aia + ".ocsp")),
+                    new AccessDescription(AccessDescription.IdADCAIssuers, new GeneralName(GeneralName.UniformResourceIdentifier, aia)) }));
             if (crl != null)
                 gen.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint(new DistributionPoint[] {
                     new DistributionPoint(new DistributionPointName(new GeneralNames(

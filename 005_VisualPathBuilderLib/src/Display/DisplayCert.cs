@@ -55,6 +55,7 @@ namespace VisualPathBuilderLib.Display
             {
                 int errorCode = Marshal.GetLastWin32Error();
             }
+            msCert.Reset();
         }
 
     }

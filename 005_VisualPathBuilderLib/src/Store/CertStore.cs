@@ -107,7 +107,7 @@ namespace VisualPathBuilderLib.Store
                             throw new Exception("There was an error retrieving the issuer certificate from the AIA as specified within the certificate.  Downloaded certificate was corrupt or was empty.");
                     }
                     else
-                        throw new Exception("There was an error retrieving the issuer certificate from the AIA as specified within the certificate.  Access mechanism is unsupported.");
+                        continue;   // other access methods, such as OCSP, are skipped
                 }
             }
             return null;

@@ -16,7 +16,7 @@ namespace VisualPathBuilderLib.Utils
 		{
 			try
 			{
-				FileStream saveFS = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+				FileStream saveFS = new FileStream(filename, FileMode.Create, FileAccess.Write);
 				BinaryWriter bw = new BinaryWriter(saveFS);
 				bw.Write(data);
 				bw.Close();
@@ -33,7 +33,7 @@ namespace VisualPathBuilderLib.Utils
 		{
 			try
 			{
-				FileStream saveFS = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+				FileStream saveFS = new FileStream(filename, FileMode.Create, FileAccess.Write);
 				StreamWriter base64file = new StreamWriter(saveFS);
 				base64file.Write(data);
 				base64file.Close();
@@ -157,7 +157,14 @@ namespace VisualPathBuilderLib.Utils
                 String strData = Encoding.ASCII.GetString(fileData);
                 strData = stripOffRequestHeadersAndFooters(strData);
                 char[] convData = strData.ToCharArray();
-                fileData = Convert.FromBase64CharArray(convData, 0, convData.Length);
+                try
+                {
+                    fileData = Convert.FromBase64CharArray(convData, 0, convData.Length);
+                }
+                catch (FormatException)
+                {
+                    // plain text made only of base64 characters is kept as it is
+                }
             }
 
             return fileData;

@@ -36,6 +36,7 @@ namespace VisualPathBuilderLib.Utils
 
             //get all entries in SubKeyNames array:
             string[] certSha1s = registryKey.GetSubKeyNames();
+            registryKey.Close();
             // Each subkey name is used as a certificate key name; its "Blob" value holds the
             // stored certificate data.
             foreach(string sha1 in certSha1s)
@@ -68,6 +69,7 @@ namespace VisualPathBuilderLib.Utils
 
                     // add to array
                     certificateList.Add(certTmp);
+                    registryKey.Close();
                 }
             }
             // The ArrayList is converted to a typed array so callers get BouncyCastle certificates
