@@ -41,6 +41,14 @@ namespace Tests
         }
 
         [Fact]
+        public void CleanDataDecodesBase64AndKeepsPlainText()
+        {
+            byte[] text = System.Text.Encoding.ASCII.GetBytes("Hello world");
+            Assert.Equal(text, FileUtils.CleanData(text));
+            Assert.Equal(new byte[] { 1, 2 }, FileUtils.CleanData(System.Text.Encoding.ASCII.GetBytes("AQI=")));
+        }
+
+        [Fact]
         public void EvaluationLicenceExpiresAfterThirtyDays()
         {
             string file = tempFile();

@@ -205,7 +205,14 @@ namespace LicenseTool
 				enc = FileUtils.StripOffRequestHeadersAndFooters(enc);
 					// convert the base64 string into a byte array
 				char[] charToHash = enc.ToCharArray();
-				fileData = Convert.FromBase64CharArray(charToHash, 0, charToHash.Length);
+				try
+				{
+					fileData = Convert.FromBase64CharArray(charToHash, 0, charToHash.Length);
+				}
+				catch (FormatException)
+				{
+						// plain text made only of base64 characters is kept as it is
+				}
 			}			
 			return fileData;
 		}

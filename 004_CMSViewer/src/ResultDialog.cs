@@ -68,6 +68,7 @@ namespace CMSViewer
             bd.ErrorMessage = msg;
             // Modal call; returns only after the user closes the dialog.
             bd.ShowDialog();
+            bd.Dispose();
         }
 
         private void closeButton_Click(object sender, EventArgs e)

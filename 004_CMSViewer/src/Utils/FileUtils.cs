@@ -247,8 +247,8 @@ namespace CMSViewer.Utils
 
          /// <summary>
          /// Only data passing DataIsBase64 is stripped and decoded; anything else comes back
-         /// unchanged. A request file with BEGIN and END lines yields the decoded bytes. Decoding
-         /// errors propagate.
+         /// unchanged. A request file with BEGIN and END lines yields the decoded bytes. Plain text
+         /// that only looks like base64 comes back unchanged too.
          /// </summary>
          public static byte[] CleanData(byte[] fileData)
         {
@@ -256,7 +256,14 @@ namespace CMSViewer.Utils
             {
                 //encode it 
                 char[] charArray = FileUtils.StripOffRequestHeadersAndFooters(Encoding.ASCII.GetString(fileData)).ToCharArray();
-                fileData = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
+                try
+                {
+                    fileData = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
+                }
+                catch (FormatException)
+                {
+                    // plain text made only of base64 characters is kept as it is
+                }
             }
             return fileData;
         }
