@@ -166,10 +166,8 @@ namespace ElmeRo
         /// <returns></returns>
         public bool verifyRawSignature(byte[] data, byte[] signature, X509Certificate2 cert)
         {
-            RSACryptoServiceProvider rsaCryptProv = new RSACryptoServiceProvider();
-
             // Verification uses only the public key, so no private key is needed.
-            rsaCryptProv = (RSACryptoServiceProvider)cert.PublicKey.Key;
+            RSACryptoServiceProvider rsaCryptProv = (RSACryptoServiceProvider)cert.PublicKey.Key;
             return rsaCryptProv.VerifyData(data, CryptoConfig.MapNameToOID("SHA256"), signature);
         }
 
