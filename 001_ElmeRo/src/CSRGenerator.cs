@@ -27,15 +27,15 @@ namespace ElmeRo
         //Key Usages
         public const int KU_CRL_SIGN = 0x00000002;
         public const int KU_DATA_ENCIPHER = 0x00000010;
-        public const int KU_DECIPHER_ONLY = unchecked((int)0x00008000);
-        public const int KU_DIGITAL_SIGNATURE = unchecked((int)0x00000080);
-        public const int KU_ENCIPHER_ONLY = unchecked((int)0x00000001);
-        public const int KU_KEY_AGREEMENT = unchecked((int)0x00000008);
-        public const int KU_CERT_SIGN = unchecked((int)0x00000004);
-        public const int KU_KEY_ENCIPHER = unchecked((int)0x00000020);
-        public const int KU_NO_USAGE = unchecked((int)0x00000000);
-        public const int KU_NON_REPUDIATION = unchecked((int)0x00000040);
-        public const int KU_OFFLINE_CRL_SIGN = unchecked((int)0x00000002);
+        public const int KU_DECIPHER_ONLY = 0x00008000;
+        public const int KU_DIGITAL_SIGNATURE = 0x00000080;
+        public const int KU_ENCIPHER_ONLY = 0x00000001;
+        public const int KU_KEY_AGREEMENT = 0x00000008;
+        public const int KU_CERT_SIGN = 0x00000004;
+        public const int KU_KEY_ENCIPHER = 0x00000020;
+        public const int KU_NO_USAGE = 0x00000000;
+        public const int KU_NON_REPUDIATION = 0x00000040;
+        public const int KU_OFFLINE_CRL_SIGN = 0x00000002;
 
         //Context
         public const int CONTEXT_USER = 1;
@@ -165,18 +165,15 @@ namespace ElmeRo
         {
             CCertConfig cfg = new CCertConfigClass();
             CCertRequest icr = new CCertRequestClass();
-            // An empty or null CA string falls back to GetConfig(1). CC_UIPICKCONFIG is 1, so the
-            // user may be asked to pick a CA.
-            if (caDetails == null || caDetails.Length == 0) caDetails = cfg.GetConfig(1);
+            // An empty or null CA string falls back to CC_UIPICKCONFIG, so the user may be asked
+            // to pick a CA.
+            if (caDetails == null || caDetails.Length == 0) caDetails = cfg.GetConfig(CC_UIPICKCONFIG);
 
-            // Flag 1 matches CR_IN_BASE64, and the literals 3, 5 and 257 below match
-            // CR_DISP_ISSUED, CR_DISP_UNDER_SUBMISSION and CR_OUT_BASE64 | CR_OUT_CHAIN (0x1 +
-            // 0x100).
-            int ret = icr.Submit(1, b64Request, null, caDetails);
-            if (ret == 3)
+            int ret = icr.Submit(CR_IN_BASE64, b64Request, null, caDetails);
+            if (ret == CR_DISP_ISSUED)
             {
                 // On issue the result is a base64 certificate with its chain.
-                String newCert = icr.GetCertificate(257);
+                String newCert = icr.GetCertificate(CR_OUT_BASE64 | CR_OUT_CHAIN);
                 return newCert;
             }
             else
@@ -184,7 +181,7 @@ namespace ElmeRo
                 String msg = icr.GetDispositionMessage();
                 // A pending request returns an empty string instead of throwing. The request id is
                 // read but not returned.
-                if (ret == 5)
+                if (ret == CR_DISP_UNDER_SUBMISSION)
                 {
                     int requestID = icr.GetRequestId();
                     return "";

@@ -383,7 +383,7 @@ namespace ElmeRo
                     new DerSet(new DerUtcTime(DateTime.Now)));
 
                 Org.BouncyCastle.Asn1.Cms.Attribute contentType = new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.ContentType, 
-                    new DerSet(new DerObjectIdentifier("1.2.840.113549.1.7.1")));
+                    new DerSet(CmsObjectIdentifiers.Data));
 
                 signedAttribs.Add(messageDigest);
                 signedAttribs.Add(signingTime);

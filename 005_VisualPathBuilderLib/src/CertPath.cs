@@ -103,9 +103,9 @@ namespace VisualPathBuilderLib
 		public bool Validate()
 		{
 			bool ret = true;
-			// Result starts at 1 and any failure sets it to 0 for good, while checking goes on so
+			// Result starts at OK and any failure sets it to FAIL for good, while checking goes on so
 			// every error is recorded.
-			m_result.Result = 1;
+			m_result.Result = PathBuildResult.OK;
 			
 			for (int i = 0; i < m_path.Count;++i)
 			{
@@ -119,7 +119,7 @@ namespace VisualPathBuilderLib
 				if (!vc.IsTimeValid)
 				{
 					ret = false;	
-					m_result.Result = 0;
+					m_result.Result = PathBuildResult.FAIL;
 					m_result.Errors.Add(new PathBuildError("The certificate has expired or is not yet valid.",vc));
 				}
 
@@ -130,7 +130,7 @@ namespace VisualPathBuilderLib
 					if (vc.IsRevoked == Utils.CertUtils.REVOCATION_STATUS_REVOKED)
 					{
 						ret = false;
-						m_result.Result = 0;
+						m_result.Result = PathBuildResult.FAIL;
 						m_result.Errors.Add(new PathBuildError("The certificate has been revoked.", vc));
 					}
 				}
@@ -163,7 +163,7 @@ namespace VisualPathBuilderLib
                     if (k == null)
                     {
                         vc.IsSignatureValid = Utils.CertUtils.SIGNATURE_UNABLE_TO_VERIFY;
-                        m_result.Result = 0;
+                        m_result.Result = PathBuildResult.FAIL;
                         m_result.Errors.Add(new PathBuildError("The issuer of this certificate could not be found", vc));
                         ret = false;
                     }
@@ -178,7 +178,7 @@ namespace VisualPathBuilderLib
                 catch (Exception)
                 {
                     vc.IsSignatureValid = Utils.CertUtils.SIGNATURE_NOT_VALID;
-                    m_result.Result = 0;
+                    m_result.Result = PathBuildResult.FAIL;
                     m_result.Errors.Add(new PathBuildError("The certificate's signature did not verify.  It could be corrupt or an invalid certificate.", vc));
                     ret = false;
                 }

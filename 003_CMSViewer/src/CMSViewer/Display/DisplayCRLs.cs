@@ -10,6 +10,7 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Math;
 using CMSViewer.Display;
 using CMSViewer.DataMap;
+using CMSViewer.Types;
 
 namespace CMSViewer.Display
 {
@@ -99,7 +100,7 @@ namespace CMSViewer.Display
 
 			if (crl == null)
 			{
-				ResultDialog.ShowDialog (1, "Signature Validation Error", 
+				ResultDialog.ShowDialog (ResultDialog.ERROR, "Signature Validation Error", 
 					"Could not find associated CRL for this signature.");
 				return;
 			}
@@ -118,7 +119,7 @@ namespace CMSViewer.Display
 			// If it verified then no message will be shown.
 			if (failMsg != null)
 			{
-				ResultDialog.ShowDialog (1, "Signature Validation Error", failMsg);
+				ResultDialog.ShowDialog (ResultDialog.ERROR, "Signature Validation Error", failMsg);
 			}
 		}
 
@@ -162,7 +163,7 @@ namespace CMSViewer.Display
 				// All three slots are filled, with an empty item standing in for a missing
 				// algorithm name, so the viewer always gets three rows.
 				DataItem[] ds = new DataItem[3];
-				ds[0] = new DataItem (dataType, "As Base64", b64Sig, 1);
+				ds[0] = new DataItem (dataType, "As Base64", b64Sig, DataTypes.B64_DATA);
 				// Get the sig. algorithm OID
 				string sigOid = crl.SigAlgOid;
 
@@ -172,11 +173,11 @@ namespace CMSViewer.Display
 					return;
 
 				string algName = CipherUtilities.GetAlgorithmName (new DerObjectIdentifier(sigOid));
-				ds[1] = new DataItem (dataType, "Algorithm OID", sigOid, 3);
+				ds[1] = new DataItem (dataType, "Algorithm OID", sigOid, DataTypes.UTF8_DATA);
 				if (algName != null && algName.Length > 0)
-					ds[2] = new DataItem (dataType, "Algorithm Name", algName, 3);
+					ds[2] = new DataItem (dataType, "Algorithm Name", algName, DataTypes.UTF8_DATA);
 				else 
-					ds[2] = new DataItem (dataType, "", "", 3);
+					ds[2] = new DataItem (dataType, "", "", DataTypes.UTF8_DATA);
 				m_dataViewMap.addMapping (signerId, ds);
 			}
 		}
@@ -211,12 +212,12 @@ namespace CMSViewer.Display
 					
 					DataItem[] ds = new DataItem[3];
 					string dataType = "Revoked Certificate";
-					ds[0] = new DataItem (dataType, "Serial Number", serialStr, 3);
-					ds[1] = new DataItem (dataType, "Revocation Date", revDate.ToLongDateString() + " " + revDate.ToLongTimeString(), 3);
+					ds[0] = new DataItem (dataType, "Serial Number", serialStr, DataTypes.UTF8_DATA);
+					ds[1] = new DataItem (dataType, "Revocation Date", revDate.ToLongDateString() + " " + revDate.ToLongTimeString(), DataTypes.UTF8_DATA);
 					if (issuerName != null && issuerName.Length > 0)
-						ds[2] = new DataItem (dataType, "Issuer", issuerName, 3);
+						ds[2] = new DataItem (dataType, "Issuer", issuerName, DataTypes.UTF8_DATA);
 					else
-						ds[2] = new DataItem (dataType, "", "", 3);
+						ds[2] = new DataItem (dataType, "", "", DataTypes.UTF8_DATA);
 
 					m_dataViewMap.addMapping (certId, ds);
 				}
@@ -243,16 +244,16 @@ namespace CMSViewer.Display
 				// Setup data engine for CRL data.
 				DataItem[] ds = new DataItem[4];
 				string dataType = "CRL Data";
-				ds[0] = new DataItem (dataType, "Issuer", (crl.IssuerDN).ToString(), 3);
-				ds[1] = new DataItem (dataType, "Version", crl.Version.ToString(), 3);
+				ds[0] = new DataItem (dataType, "Issuer", (crl.IssuerDN).ToString(), DataTypes.UTF8_DATA);
+				ds[1] = new DataItem (dataType, "Version", crl.Version.ToString(), DataTypes.UTF8_DATA);
 
 				string ccTime = crl.ThisUpdate.ToLongDateString() + " " + crl.ThisUpdate.ToLongTimeString();
-				ds[2] = new DataItem (dataType, "This Update", ccTime, 3);
+				ds[2] = new DataItem (dataType, "This Update", ccTime, DataTypes.UTF8_DATA);
 
 				string nextTime = "";
 				if (crl.NextUpdate != null)
 					nextTime = crl.NextUpdate.Value.ToLongDateString () + " " + crl.NextUpdate.Value.ToLongTimeString ();
-				ds[3] = new DataItem (dataType, "Next Update", nextTime, 3);
+				ds[3] = new DataItem (dataType, "Next Update", nextTime, DataTypes.UTF8_DATA);
 
 				m_dataViewMap.addMapping (crlId, ds);
 				
@@ -294,7 +295,7 @@ namespace CMSViewer.Display
 				DataItem[] ds = new DataItem[1];
 				// This mapping is added after the children, so a second display into the same
 				// NTDVMap throws on the "CRLs" key.
-				ds[0] = new DataItem ("Certificate Revocation Lists", "Count",  numCrl.ToString(), 3);
+				ds[0] = new DataItem ("Certificate Revocation Lists", "Count",  numCrl.ToString(), DataTypes.UTF8_DATA);
 				m_dataViewMap.addMapping ("CRLs", ds);
 			}
 		}
