@@ -150,8 +150,6 @@ namespace ElmeRo
             // sigAlg is ignored and SHA-256 is always used.
             RSACryptoServiceProvider rsaCryptProv = (RSACryptoServiceProvider)cert.PrivateKey;
 
-            SHA256Managed safleSHA256Provider = new SHA256Managed();
-
             // SignData hashes the data itself, so the raw data is passed, not a digest.
             return rsaCryptProv.SignData(data, CryptoConfig.MapNameToOID("SHA256"));
         }
@@ -397,7 +395,7 @@ namespace ElmeRo
             // Both the BouncyCastle and the Windows forms of the signer are passed in. The Windows
             // form supplies the private key.
             cmsGenerator.KAddSigner(null, cert, signerCert, digestID, signedAttribTable, null);
-            ((KCmsSignedGenerator)cmsGenerator).AddCertificates(certStore);
+            cmsGenerator.AddCertificates(certStore);
             // When includeContent is false the output is a detached signature and the verifier
             // must supply the data.
             CmsSignedData signedData = cmsGenerator.Generate(KCmsSignedGenerator.Data, cmsData, includeContent);

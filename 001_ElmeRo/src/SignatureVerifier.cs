@@ -337,8 +337,7 @@ namespace ElmeRo
 				byte[] digest = new byte[digestInst.GetDigestSize()];
 				digestInst.DoFinal(digest, 0);
 
-				string hexH2 = m_utils.byteArrayToASCIIString(digest);
-				writeLog("Hash of original data: " + hexH2);
+				writeLog("Hash of original data: " + m_utils.byteArrayToASCIIString(digest));
 
 				return verifyRSASignatureAgainstHash(signer, digest);
 			}

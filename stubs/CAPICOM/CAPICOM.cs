@@ -11,13 +11,7 @@ namespace CAPICOM
         CAPICOM_ENCODE_BASE64 = 0
     }
 
-    public interface ICertificate2
-    {
-        void Import(string EncodedCertificate);
-        string Export(CAPICOM_ENCODING_TYPE EncodingType);
-    }
-
-    public class CertificateClass : ICertificate2
+    public class CertificateClass
     {
         // Property id of the encoded certificate in a serialized certificate store element.
         private const int CERT_CERT_PROP_ID = 32;

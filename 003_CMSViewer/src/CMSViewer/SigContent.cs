@@ -14,15 +14,7 @@ public class SigContent
     {
         get
         {
-            try
-            {
-                return m_contentBytes;
-            }
-            catch (Exception)
-            {
-            }
-            // Reached only if the getter throws.
-            return null;
+            return m_contentBytes;
         }
         set
         {

@@ -244,12 +244,10 @@ namespace VisualPathBuilderLib.Store
         public override int GetHashCode()
         {
             int hashCode = 0;
-            byte singleByte;
             byte[] encSubjectName = m_subjectName.GetEncoded();
-            foreach (byte tmpByte in encSubjectName)
+            foreach (byte nameByte in encSubjectName)
             {
-                singleByte = tmpByte;
-                hashCode ^= singleByte;
+                hashCode ^= nameByte;
             }
             hashCode ^= m_dupNum;
             return hashCode;

@@ -56,10 +56,10 @@ namespace VisualPathBuilderLib.Utils
 
                     // import to store
                     CertificateClass cert = new CertificateClass();
-                    ((ICertificate2)cert).Import(Convert.ToBase64String(blob));
+                    cert.Import(Convert.ToBase64String(blob));
                     // The CAPICOM import and base64 export turn the stored blob into certificate
                     // bytes that BouncyCastle can parse.
-                    string cer = ((ICertificate2)cert).Export(CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
+                    string cer = cert.Export(CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
                     byte[] certbuffer = Convert.FromBase64String(cer);
 
                     X509CertificateParser parser = new X509CertificateParser();
