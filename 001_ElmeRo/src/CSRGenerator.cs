@@ -54,18 +54,18 @@ namespace ElmeRo
             ArrayList cspInfos = new ArrayList();
             // AddAvailableCsps fills the collection with every provider installed on this machine,
             // so the result depends on the host.
-            CCspInformations cspInfos1 = new CCspInformationsClass();
-            cspInfos1.AddAvailableCsps();
-            for (int i = 0; i < cspInfos1.Count; i++)
+            CCspInformations availableCsps = new CCspInformationsClass();
+            availableCsps.AddAvailableCsps();
+            for (int i = 0; i < availableCsps.Count; i++)
             {
                 CSPInfo csp = new CSPInfo();
-                CCspInformation csp1 = cspInfos1.get_ItemByIndex(i);
-                csp.Name = csp1.Name;
-                csp.Csp = csp1;
+                CCspInformation cspInformation = availableCsps.get_ItemByIndex(i);
+                csp.Name = cspInformation.Name;
+                csp.Csp = cspInformation;
                 //load algorithms
-                for(int j=0;j<csp1.CspAlgorithms.Count;j++)
+                for(int j=0;j<cspInformation.CspAlgorithms.Count;j++)
                 {
-                    ICspAlgorithm alg=csp1.CspAlgorithms.get_ItemByIndex(j);
+                    ICspAlgorithm alg=cspInformation.CspAlgorithms.get_ItemByIndex(j);
                     csp.CspAlgorithms.Add(
                         new CSPAlgorithm(alg.LongName,
                         alg.Name, alg.MinLength, alg.MaxLength)
@@ -116,11 +116,11 @@ namespace ElmeRo
             addExtensions(ref m_pkcs10, keyUsage, ekuExtensionOIDs);
 
             //add name
-            CX500DistinguishedName dn1 = new CX500DistinguishedNameClass();
+            CX500DistinguishedName dn = new CX500DistinguishedNameClass();
             // The DN is parsed as an X.500 string here, so a malformed DN throws before any
             // request is created.
-            dn1.Encode(requestedDN, X500NameFlags.XCN_CERT_NAME_STR_NONE);
-            m_pkcs10.Subject = dn1;
+            dn.Encode(requestedDN, X500NameFlags.XCN_CERT_NAME_STR_NONE);
+            m_pkcs10.Subject = dn;
 
             //specify hash algorithm
             CObjectId objHashSpec = new CObjectIdClass();
@@ -261,25 +261,25 @@ namespace ElmeRo
         private CX509PrivateKey createPrivateKey(int keySize, int keySpec, 
             int keyUsage, bool machineStore, bool exportable, String cspName, String sigAlg)
         {
-            CCspInformation objCSP1 = new CCspInformationClass();
+            CCspInformation objCSP = new CCspInformationClass();
             CCspInformations objCSPs = new CCspInformationsClass();
-            objCSP1.InitializeFromName(cspName);
-            objCSPs.Add(objCSP1);
+            objCSP.InitializeFromName(cspName);
+            objCSPs.Add(objCSP);
 
             //create the private key
             CX509PrivateKey objPrivateKey = new CX509PrivateKeyClass();
             // keySize is in bits. The provider may reject a size outside the MinSize to MaxSize
             // range reported by getCSPs.
             objPrivateKey.Length = keySize;
-            X509KeySpec d =
+            X509KeySpec x509KeySpec =
                 X509KeySpec.XCN_AT_NONE;
             // These are bit tests. Key exchange wins when both bits are set, and any other value
             // gives XCN_AT_NONE.
             if ((keySpec & PK_SPEC_KEY_EXCHANGE) > 0) 
-                d = X509KeySpec.XCN_AT_KEYEXCHANGE;
+                x509KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
             else if ((keySpec & PK_SPEC_SIGNATURE) > 0) 
-                d = X509KeySpec.XCN_AT_SIGNATURE;
-            else d = X509KeySpec.XCN_AT_NONE;
+                x509KeySpec = X509KeySpec.XCN_AT_SIGNATURE;
+            else x509KeySpec = X509KeySpec.XCN_AT_NONE;
 
             if (exportable)
                 objPrivateKey.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_FLAG;
@@ -296,7 +296,7 @@ namespace ElmeRo
                 AlgorithmFlags.AlgorithmFlagsNone, sigAlg);
 
             objPrivateKey.Algorithm = algID;
-            objPrivateKey.KeySpec = d;
+            objPrivateKey.KeySpec = x509KeySpec;
             // Usage on the key itself is always set to all. The caller's keyUsage only shapes the
             // request extension.
             objPrivateKey.KeyUsage = X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_ALL_USAGES;

@@ -149,18 +149,18 @@ namespace ElmeRo
 			else
 			{
 				// see if we can get an encryption algorithm
-				string encryptionAlgName2 = CipherUtilities.GetAlgorithmName(signer.EncryptionAlgorithmID.ObjectID);
-				if (encryptionAlgName2 == null)
+				string cipherAlgName = CipherUtilities.GetAlgorithmName(signer.EncryptionAlgorithmID.ObjectID);
+				if (cipherAlgName == null)
 				{
 					writeLog(cross_image + " Unrecognised encryption algorithm.  Cannot verify signature.");
 					return null;
 				}
 				else
 				{
-					int slashPos = encryptionAlgName2.IndexOf('/');
-					encryptionAlgName2 = encryptionAlgName2.Substring(0, slashPos);
+					int slashPos = cipherAlgName.IndexOf('/');
+					cipherAlgName = cipherAlgName.Substring(0, slashPos);
 
-					string sigName = digestAlgName + "with" + encryptionAlgName2;
+					string sigName = digestAlgName + "with" + cipherAlgName;
 					writeLog("Signature Algorithm is " + sigName + ".");
 					return sigName;
 				}

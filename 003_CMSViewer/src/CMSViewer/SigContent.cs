@@ -7,8 +7,8 @@ namespace CMSViewer
 /// </summary>
 public class SigContent
 {
-    private byte[] m_contentBytes;                        // 签名中包含的内容
-    private bool m_isDigest;                             // 签名中包含的是否是摘要
+    private byte[] m_contentBytes;                        // the content carried in the signature
+    private bool m_isDigest;                             // whether the signature carries a digest
 
     public Byte[] ContentBytes
     {
@@ -21,7 +21,7 @@ public class SigContent
             m_contentBytes = value;
         }
     }
-    //是否是摘要
+    //whether the content is a digest
     public bool IsDigest
     {
         get

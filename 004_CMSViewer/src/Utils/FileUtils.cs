@@ -199,25 +199,25 @@ namespace CMSViewer.Utils
         /// </summary>
         public static string StripOffRequestHeadersAndFooters(string str)
         {
-            string[] STR_GAP_START = { "-----BEGIN CERTIFICATE REQUEST-----", 
+            string[] beginHeaders = { "-----BEGIN CERTIFICATE REQUEST-----", 
 			                        "-----BEGIN NEW CERTIFICATE REQUEST-----"};
 
-	        string[] STR_GAP_END = { "-----END CERTIFICATE REQUEST-----", 
+	        string[] endHeaders = { "-----END CERTIFICATE REQUEST-----", 
                                     "-----END NEW CERTIFICATE REQUEST-----" };
-            for(int i = 0; i < STR_GAP_START.Length; i++)
+            for(int i = 0; i < beginHeaders.Length; i++)
             {
-                if(str.Contains(STR_GAP_START[i]))
+                if(str.Contains(beginHeaders[i]))
                 {
-                    int idx = str.IndexOf(STR_GAP_START[i]);
-                    str = str.Remove(idx, STR_GAP_START[i].Length);
+                    int idx = str.IndexOf(beginHeaders[i]);
+                    str = str.Remove(idx, beginHeaders[i].Length);
                 }
             }
-            for(int i = 0; i < STR_GAP_END.Length; i++)
+            for(int i = 0; i < endHeaders.Length; i++)
             {
-                if(str.Contains(STR_GAP_END[i]))
+                if(str.Contains(endHeaders[i]))
                 {
-                    int idx = str.IndexOf(STR_GAP_END[i]);
-                    str = str.Remove(idx, STR_GAP_END[i].Length);
+                    int idx = str.IndexOf(endHeaders[i]);
+                    str = str.Remove(idx, endHeaders[i].Length);
                 }
             }
             return str;

@@ -12,7 +12,7 @@ namespace CMSViewer.Log
     {
         private static string logFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Teltalin\SignatureToolkit\";
         private static string logFile = logFolder + "SigToolkitLog.txt";
-        private static FileStream fs1 = null;
+        private static FileStream fs = null;
         private static StreamWriter sw = null;
         private static ArrayList cacheEntries = new ArrayList();
 
@@ -27,10 +27,10 @@ namespace CMSViewer.Log
             try {
                 // Append keeps earlier entries. FileShare.ReadWrite lets display open the file
                 // while the writer holds it.
-                fs1 = new FileStream(logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                sw = new StreamWriter(fs1);
+                fs = new FileStream(logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                sw = new StreamWriter(fs);
             } catch (Exception) {
-                fs1 = null;
+                fs = null;
                 sw = null;
             }
         }

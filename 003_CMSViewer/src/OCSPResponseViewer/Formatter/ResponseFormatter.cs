@@ -74,10 +74,10 @@ namespace OCSPResponseViewer.Formatter
             int numBasicResponses = 0;
             while (tempString != null && tempString.Length > 0)
             {
-                int index2 = tempString.IndexOf(':');
+                int colonIndex = tempString.IndexOf(':');
                 // Skips the colon and the character after it; if no colon is left, IndexOf gives
                 // -1 and decoding starts at the first character.
-                tempString = tempString.Substring(index2 + 2);
+                tempString = tempString.Substring(colonIndex + 2);
                 // The next response begins at the following "Response" label; without one, the
                 // rest of the text is taken.
                 int nextResponseStartIndex = tempString.IndexOf("Response");
@@ -87,7 +87,7 @@ namespace OCSPResponseViewer.Formatter
                 }
                 string responseContents = tempString.Substring(0, nextResponseStartIndex);
                 // Throws FormatException on text that is not valid Base64.
-                OcspResp response = new OcspResp(Convert.FromBase64String(responseContents)); // 利用单个response数据创建OCSPResp对象
+                OcspResp response = new OcspResp(Convert.FromBase64String(responseContents)); // builds an OcspResp from one response's data
                 // perform response null error checking here
                 if (responseContents == null)
                 {
